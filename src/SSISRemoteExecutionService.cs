@@ -89,19 +89,25 @@ namespace Salamander.Synchronization.SSISExecution
 
         internal static void StoreSSISVersion(int version)
         {
-            ExeConfigurationFileMap map = new ExeConfigurationFileMap() { ExeConfigFilename = GetConfigFileNameAndPath() };
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
+            Configuration config = OpenConfiguration();
             config.AppSettings.Settings.Remove(SSISVersionSetting);
             config.AppSettings.Settings.Add(SSISVersionSetting, version.ToString(System.Globalization.CultureInfo.InvariantCulture));
             config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
         }
 
+        // Read from the file each time: under Mono, ConfigurationManager.AppSettings keeps what it read first
         internal static int GetInstalledForSSISVersion()
         {
+            KeyValueConfigurationElement setting = OpenConfiguration().AppSettings.Settings[SSISVersionSetting];
             int version;
-            Int32.TryParse(ConfigurationManager.AppSettings[SSISVersionSetting], out version);
+            Int32.TryParse(setting == null ? null : setting.Value, out version);
             return version;
+        }
+
+        private static Configuration OpenConfiguration()
+        {
+            ExeConfigurationFileMap map = new ExeConfigurationFileMap() { ExeConfigFilename = GetConfigFileNameAndPath() };
+            return ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
         }
 
         internal static List<int> GetInstalledSSISVersions()
