@@ -158,8 +158,10 @@ namespace Salamander.Synchronization.SSISExecution
         private static Assembly ResolveDTSAssembly(object sender, ResolveEventArgs args)
         {
             AssemblyName name = new AssemblyName(args.Name);
+            if (!name.Name.StartsWith("Microsoft.SqlServer."))
+                return null;
             Version installedFor = new Version(GetInstalledForSSISVersion() / 10, 0, 0, 0);
-            if (!name.Name.StartsWith("Microsoft.SqlServer.") || installedFor.Major == 0 || installedFor.Equals(name.Version))
+            if (installedFor.Major == 0 || installedFor.Equals(name.Version))
                 return null;
             name.Version = installedFor;
             return Assembly.Load(name);
