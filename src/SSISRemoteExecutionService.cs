@@ -20,8 +20,6 @@ namespace Salamander.Synchronization.SSISExecution
             { 100, 2008 }, { 110, 2012 }, { 120, 2014 }, { 130, 2016 }, { 140, 2017 }, { 150, 2019 }, { 160, 2022 }
         };
 
-        private static bool dtsAssemblyResolveAttached;
-
         private RemoteExecutionListener listener;
 
         public SSISRemoteExecutionService()
@@ -146,11 +144,9 @@ namespace Salamander.Synchronization.SSISExecution
                 SSISReleaseYears.ContainsKey(version) ? SSISReleaseYears[version].ToString() : "of no chosen release");
         }
 
+        // Called once per application domain, by LocalExecution's static constructor
         public static void AttachDTSAssemblyResolve()
         {
-            if (dtsAssemblyResolveAttached)
-                return;
-            dtsAssemblyResolveAttached = true;
             AppDomain.CurrentDomain.AssemblyResolve += ResolveDTSAssembly;
         }
 
