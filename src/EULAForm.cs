@@ -51,7 +51,7 @@ namespace Salamander.Synchronization.SSISExecution
         /// </summary>
         private void InitializeComponent()
         {
-            System.ComponentModel.ComponentResourceManager c = new System.ComponentModel.ComponentResourceManager(typeof(EULAForm));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(EULAForm));
             this.btnInstall = new Button();
             this.btnCancel = new Button();
             this.chkAgree = new CheckBox();
@@ -100,7 +100,7 @@ namespace Salamander.Synchronization.SSISExecution
             base.Controls.Add(this.chkAgree);
             base.Controls.Add(this.btnCancel);
             base.Controls.Add(this.btnInstall);
-            base.Icon = (System.Drawing.Icon)c.GetObject("$this.Icon");
+            base.Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
             base.Name = "EULAForm";
             base.ShowIcon = false;
             base.SizeGripStyle = SizeGripStyle.Show;

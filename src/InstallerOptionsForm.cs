@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
 using System.Windows.Forms;
 
 namespace Salamander.Synchronization.SSISExecution
@@ -12,7 +11,7 @@ namespace Salamander.Synchronization.SSISExecution
         private Label lblHeader;
         private GroupBox grpSQLServerVersion;
         private Label lblServerVersion;
-        private Button button1;
+        private Button btnCancel;
         private ComboBox cmbDTS;
 
         public InstallerOptionsForm(string title, List<int> dts)
@@ -51,12 +50,12 @@ namespace Salamander.Synchronization.SSISExecution
         /// </summary>
         private void InitializeComponent()
         {
-            System.ComponentModel.ComponentResourceManager c = new System.ComponentModel.ComponentResourceManager(typeof(InstallerOptionsForm));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(InstallerOptionsForm));
             this.btnContinue = new Button();
             this.lblHeader = new Label();
             this.grpSQLServerVersion = new GroupBox();
             this.lblServerVersion = new Label();
-            this.button1 = new Button();
+            this.btnCancel = new Button();
             this.cmbDTS = new ComboBox();
             grpSQLServerVersion.SuspendLayout();
             base.SuspendLayout();
@@ -88,14 +87,14 @@ namespace Salamander.Synchronization.SSISExecution
             lblServerVersion.Size = new System.Drawing.Size(386, 13);
             lblServerVersion.TabIndex = 0;
             lblServerVersion.Text = "Which version of SSIS are the packages which will be executed by this service?";
-            button1.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
-            button1.DialogResult = DialogResult.Cancel;
-            button1.Location = new System.Drawing.Point(417, 167);
-            button1.Name = "button1";
-            button1.Size = new System.Drawing.Size(87, 23);
-            button1.TabIndex = 8;
-            button1.Text = "&Cancel";
-            button1.UseVisualStyleBackColor = true;
+            btnCancel.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
+            btnCancel.DialogResult = DialogResult.Cancel;
+            btnCancel.Location = new System.Drawing.Point(417, 167);
+            btnCancel.Name = "btnCancel";
+            btnCancel.Size = new System.Drawing.Size(87, 23);
+            btnCancel.TabIndex = 8;
+            btnCancel.Text = "&Cancel";
+            btnCancel.UseVisualStyleBackColor = true;
             cmbDTS.DropDownStyle = ComboBoxStyle.DropDownList;
             cmbDTS.FormattingEnabled = true;
             cmbDTS.Location = new System.Drawing.Point(9, 55);
@@ -105,12 +104,12 @@ namespace Salamander.Synchronization.SSISExecution
             base.AutoScaleDimensions = new System.Drawing.SizeF(6f, 13f);
             base.AutoScaleMode = AutoScaleMode.Font;
             base.ClientSize = new System.Drawing.Size(530, 202);
-            base.Controls.Add(this.button1);
+            base.Controls.Add(this.btnCancel);
             base.Controls.Add(this.grpSQLServerVersion);
             base.Controls.Add(this.lblHeader);
             base.Controls.Add(this.btnContinue);
             base.FormBorderStyle = FormBorderStyle.FixedDialog;
-            base.Icon = (System.Drawing.Icon)c.GetObject("$this.Icon");
+            base.Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
             base.Name = "InstallerOptionsForm";
             base.ShowIcon = false;
             base.SizeGripStyle = SizeGripStyle.Hide;
