@@ -24,28 +24,27 @@ namespace Salamander.Synchronization.SSISExecution
         {
             try
             {
-                Application SSIS = new Application();
+                Application app = new Application();
 
-                PackageInfos Packages = null;
+                PackageInfos packages = null;
                 switch (location.SourceType)
                 {
                     case PackageSourceType.PackageStore:
-                        Packages = SSIS.GetDtsServerPackageInfos("File System", location.SqlServerInstanceName);
+                        packages = app.GetDtsServerPackageInfos("File System", location.SqlServerInstanceName);
                         break;
 
                     case PackageSourceType.SQLServer:
-                        Packages = SSIS.GetPackageInfos(string.Empty, location.SqlServerInstanceName, null, null);
+                        packages = app.GetPackageInfos(string.Empty, location.SqlServerInstanceName, null, null);
                         break;
                 }
 
                 List<string> list = new List<string>();
-                if (Packages != null)
+                if (packages != null)
                 {
-                    PackageInfoEnumerator e = Packages.GetEnumerator();
+                    PackageInfoEnumerator e = packages.GetEnumerator();
                     while (e.MoveNext())
                     {
-                        PackageInfo pkg = e.Current;
-                        list.Add(pkg.Name);
+                        list.Add(e.Current.Name);
                     }
                 }
                 return list.ToArray();
@@ -60,8 +59,8 @@ namespace Salamander.Synchronization.SSISExecution
         {
             try
             {
-                SSISErrorEventListener l = new SSISErrorEventListener();
-                Package pkg = this.LoadPackage(new Application(), location, l);
+                SSISErrorEventListener errorListener = new SSISErrorEventListener();
+                Package pkg = this.LoadPackage(new Application(), location, errorListener);
                 if (pkg == null)
                     throw new Exception("Failure to load SSIS package.");
 
@@ -83,8 +82,8 @@ namespace Salamander.Synchronization.SSISExecution
 
                 try
                 {
-                    DTSExecResult result = pkg.Execute(null, null, l, null, null);
-                    return new SSISExecutionResult(result == DTSExecResult.Success, l.GetErrorArray());
+                    DTSExecResult result = pkg.Execute(null, null, errorListener, null, null);
+                    return new SSISExecutionResult(result == DTSExecResult.Success, errorListener.GetErrorArray());
 
                 }
                 finally
@@ -115,9 +114,7 @@ namespace Salamander.Synchronization.SSISExecution
         {
             try
             {
-                Application SSIS = new Application();
-
-                using (Package pkg = this.LoadPackage(SSIS, location))
+                using (Package pkg = this.LoadPackage(new Application(), location))
                 {
                     Variables vars = pkg.Variables;
                     if (vars != null && vars.Count > 0)
@@ -194,8 +191,7 @@ namespace Salamander.Synchronization.SSISExecution
                         {
                             try
                             {
-                                object value = variables[i].Value;
-                                v.Value = Convert.ChangeType(value, v.DataType);
+                                v.Value = Convert.ChangeType(variables[i].Value, v.DataType);
                             }
                             catch (Exception exp)
                             {
@@ -234,15 +230,15 @@ namespace Salamander.Synchronization.SSISExecution
                 DtsGenericException dgexp = exp as DtsGenericException;
                 if (dgexp != null)
                 {
-                    switch ((long)dgexp.ErrorCode)
+                    switch (dgexp.ErrorCode)
                     {
-                        case -1073717077L:
+                        case -1073717077:
                             return new SSISExecutionException(exp, "Invalid server name. SSIS service does not support multi-instance, use just server name instead of \"server name\\instance\"");
 
-                        case -1073676251L:
+                        case -1073676251:
                             return new SSISExecutionException(exp, "The package cannot execute because it contains tasks that failed to load.");
 
-                        case -1073659831L:
+                        case -1073659831:
                             return new SSISExecutionException(exp, "Cannot find folder.");
 
                         default:
