@@ -16,7 +16,6 @@ namespace Salamander.Synchronization.SSISExecution
         {
             this.configuration = configuration;
             this.Connect();
-            return;
         }
         #endregion
 

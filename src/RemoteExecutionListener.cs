@@ -23,7 +23,6 @@ namespace Salamander.Synchronization.SSISExecution
         private ObjRef remotingProxy;
 
         protected internal RemoteExecutionListener()
-            : base()
         {
         }
 
@@ -63,7 +62,7 @@ namespace Salamander.Synchronization.SSISExecution
                 RemotingConfiguration.ApplicationName = ShortName;
                 try
                 {
-                    RemotingConfiguration.CustomErrorsMode = System.Runtime.Remoting.CustomErrorsModes.Off;
+                    RemotingConfiguration.CustomErrorsMode = CustomErrorsModes.Off;
                 }
                 catch (Exception exp)
                 {
@@ -72,7 +71,7 @@ namespace Salamander.Synchronization.SSISExecution
                 RemotingConfiguration.Configure(configFile, false);
 
                 //register a channel to listen on
-                channel = new System.Runtime.Remoting.Channels.Tcp.TcpChannel(
+                channel = new TcpChannel(
                                                       props,
                                                       new BinaryClientFormatterSinkProvider(),
                                                       new BinaryServerFormatterSinkProvider() { TypeFilterLevel = TypeFilterLevel.Low });
